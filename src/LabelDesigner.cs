@@ -15,7 +15,7 @@ public sealed class LabelDesigner : UserControl
     private readonly PropertyGrid properties = new()
     { Dock = DockStyle.Fill, ToolbarVisible = false, HelpVisible = true, PropertySort = PropertySort.Categorized,
       ViewBackColor = Ui.Panel, ViewForeColor = Ui.Ink, HelpBackColor = Ui.PanelAlt, HelpForeColor = Ui.Ink,
-      CategoryForeColor = Ui.Ink, CategorySplitterColor = Ui.Border, LineColor = Ui.Border };
+      CategoryForeColor = Ui.Ink, LineColor = Ui.Border };
     /// <summary>
     /// Editable wrapper shown in the PropertyGrid for one item. Every setter pushes the whole
     /// template onto the undo history before changing the item, so each accepted property edit is

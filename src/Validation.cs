@@ -82,7 +82,7 @@ public static class Validation
             if (matches.Count != 1) throw new Exception(matches.Count == 0 ? "Barcode not found in previous stage." : "Multiple previous-stage records found.");
             // PassText may list several accepted results separated by commas, compared without
             // case.
-            if (!m.PassText.Split(',', StringSplitOptions.TrimEntries).Contains(matches[0], StringComparer.OrdinalIgnoreCase))
+            if (!m.PassText.Split(',').Select(x => x.Trim()).Contains(matches[0], StringComparer.OrdinalIgnoreCase))
                 throw new Exception("Previous-stage result is not accepted: " + matches[0]);
             return "Format PASS; previous stage PASS";
         }

@@ -102,11 +102,16 @@ public sealed class LabelItem
 }
 public sealed class LabelTemplate
 {
- public string? Name{get;set;}
- public decimal Width{get;set;}
- public decimal Height{get;set;}
- public decimal Gap{get;set;}
- public List<LabelItem>? Items{get;set;}
+ public string Name{get;set;}="";
+ public decimal Width{get;set;}=100;
+ public decimal Height{get;set;}=60;
+ public decimal Gap{get;set;}=3;
+ /// <summary>
+ /// A new template starts with the standard package layout: model, Code 128 serial, serial and
+ /// quantity/date.
+ /// </summary>
+ public List<LabelItem> Items{get;set;}=[Carton523292.El("{MODEL}",5,4,2),new LabelItem{Name="Serial barcode",Type="Barcode",Value="{SERIAL}",X=5,Y=13,Width=90,Height=15},
+  Carton523292.El("{SERIAL}",5,32,2),Carton523292.El("QTY {QUANTITY}  {DATE}",5,42,2)];
 }
 public sealed class AppSettings
 {
