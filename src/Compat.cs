@@ -8,7 +8,7 @@ namespace PrintingPro;
 /// </summary>
 public static class Compat
 {
-    static readonly ToolTip hints = new();
+    static ToolTip? hints;
     extension(Rfc2898DeriveBytes)
     {
         public static byte[] Pbkdf2(string password, byte[] salt, int iterations, HashAlgorithmName hashAlgorithm, int outputLength)
@@ -26,6 +26,6 @@ public static class Compat
     /// <summary>Windows Forms 4.8 has no placeholder, so the hint is shown as the box's tooltip.</summary>
     extension(TextBox box)
     {
-        public string PlaceholderText { get => hints.GetToolTip(box); set => hints.SetToolTip(box, value); }
+        public string PlaceholderText { get => (hints ??= new()).GetToolTip(box); set => (hints ??= new()).SetToolTip(box, value); }
     }
 }
