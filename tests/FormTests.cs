@@ -10,9 +10,8 @@ namespace PrintingPro.Tests;
 public class FormTests
 {
     static Store NewStore() => new(Path.Combine(Path.GetTempPath(), "PrintingPro-form-tests-" + Guid.NewGuid().ToString("N")));
-    static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
-    static T Field<T>(Control root, string name) where T : Control => All(root).OfType<T>().Single(c => c.AccessibleName == name);
-    static Button ButtonOf(Control root, string text) => All(root).OfType<Button>().Single(b => b.Text == text || b.AccessibleName == text);
+    static T Field<T>(Control root, string name) where T : Control => MainForm.Descendants(root).OfType<T>().Single(c => c.AccessibleName == name);
+    static Button ButtonOf(Control root, string text) => MainForm.Descendants(root).OfType<Button>().Single(b => b.Text == text || b.AccessibleName == text);
     static string? Click(Control root, string button)
     {
         string? text = null;
@@ -87,7 +86,7 @@ public class FormTests
         Fill("Model X", "MX");
         Click(form, "Save model");
         Assert.Equal("MX", store.Get<ProductModel>("model", "Model X")?.Contains);
-        Assert.Contains(All(form).OfType<DataGridView>().SelectMany(g => g.Rows.Cast<DataGridViewRow>()), r => Equals(r.Cells["Model"].Value, "Model X"));
+        Assert.Contains(MainForm.Descendants(form).OfType<DataGridView>().SelectMany(g => g.Rows.Cast<DataGridViewRow>()), r => Equals(r.Cells["Model"].Value, "Model X"));
         Click(form, "NEW MODEL");
         Fill("Model X", "OTHER");
         Assert.Equal("Model name already exists. Load it to edit.", Click(form, "Save model"));
@@ -125,7 +124,7 @@ public class FormTests
         Assert.Equal(("Weekly", "WK"), (store.Get<SerialRule>("serial", "Weekly cartons")?.Reset, store.Get<SerialRule>("serial", "Weekly cartons")?.Prefix));
         Click(form, "New");
         Field<TextBox>(form, "Unique rule name").Text = "No period";
-        All(form).OfType<CheckBox>().Single(c => c.Text.StartsWith("Include period")).Checked = false;
+        MainForm.Descendants(form).OfType<CheckBox>().Single(c => c.Text.StartsWith("Include period")).Checked = false;
         Assert.StartsWith("Include a period identifier", Click(form, "Save serial rule"));
         Assert.Null(store.Get<SerialRule>("serial", "No period"));
     }
