@@ -127,7 +127,8 @@ public sealed class MainForm : Form
         scanner = null;
         SelectNavigation(name);
         title.Text = name;
-        content.Controls.Clear();
+        // The old page is disposed, not just removed, so its handles and the dashboard timer go.
+        foreach (var page in content.Controls.Cast<Control>().ToList()) page.Dispose();
         action();
     }
 

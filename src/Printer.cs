@@ -14,8 +14,8 @@ public static class Printer
         DateTime time = p.Completed ?? p.Started;
         var map = new Dictionary<string,string>{
             ["MODEL"]=p.Model.Name,["SERIAL"]=p.Serial,["QUANTITY"]=p.Items.Count.ToString(),
-            ["DATE"]=time.ToString("yyyy-MM-dd"),
-            ["TIME"]=time.ToString("HH:mm:ss"),["OPERATOR"]=p.Operator,["STATION"]=p.Station,
+            ["DATE"]=time.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),
+            ["TIME"]=time.ToString("HH:mm:ss",CultureInfo.InvariantCulture),["OPERATOR"]=p.Operator,["STATION"]=p.Station,
             ["BARCODES"]=string.Join(" ",p.Items.Select(x=>x.Barcode))
         };
         map["DATE_DDMMYY"]=time.ToString("dd-MM-yy",CultureInfo.InvariantCulture);

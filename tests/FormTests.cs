@@ -36,6 +36,7 @@ public class FormTests
     {
         using var login = new LoginForm(NewStore());
         login.Show();
+        Assert.DoesNotContain(MainForm.Descendants(login).OfType<Label>(), l => l.Text.Contains("admin / admin"));
         Field<TextBox>(login, "Login ID").Text = "admin";
         Field<TextBox>(login, "Password").Text = "wrong";
         Assert.Equal("Incorrect login or inactive account.", Click(login, "Sign in"));
