@@ -39,14 +39,14 @@ public static class Printer
     public static string Build(Package p, AppSettings s, bool reprint=false)
     {
         var label=p.LabelSnapshot ?? throw new Exception("Label template missing.");
-        StringBuilder b=new($"SIZE {hq(label.Width)} mm,{hq(label.Height)} mm\r\nGAP {hq(label.Gap)} mm,0 mm\r\nSPEED {s.Speed}\r\nDENSITY {s.Darkness}\r\nDIRECTION 1\r\nCLS\r\n");
+        StringBuilder b=new($"SIZE {Invariant(label.Width)} mm,{Invariant(label.Height)} mm\r\nGAP {Invariant(label.Gap)} mm,0 mm\r\nSPEED {s.Speed}\r\nDENSITY {s.Darkness}\r\nDIRECTION 1\r\nCLS\r\n");
         // Reprint-only items also appear while previewing a reprint.
         foreach(var item in label.Items.Where(x=>x.Visible && (!x.OnlyOnReprint || reprint || p.PreviewReprint)))
         {
             string text=Safe(Expand(item.Value,p),item.Type=="QR");
             // Millimetres become dots at 8 per mm, so 12.5 mm gives 100 dots.
-            int X(decimal d)=>(int)Math.Round(d*8m);
-            int x=X(item.X+s.OffsetX), y=X(item.Y+s.OffsetY), h=X(item.Height), w=X(item.Width);
+            int Dots(decimal d)=>(int)Math.Round(d*8m);
+            int x=Dots(item.X+s.OffsetX), y=Dots(item.Y+s.OffsetY), h=Dots(item.Height), w=Dots(item.Width);
             // Offsets are added before conversion, so a negative calibration can push an object
             // below zero.
             if(x<0||y<0)throw new Exception("Print calibration moves an object before the label origin. Adjust the offset or object position.");
@@ -99,5 +99,5 @@ public static class Printer
         if(!endPage()) throw new Win32Exception(Marshal.GetLastWin32Error(),"Printer page completion failed; label outcome may be uncertain.");
         if(!endDocument()) throw new Win32Exception(Marshal.GetLastWin32Error(),"Printer job completion failed; label outcome may be uncertain.");
     }
-    internal static string hq(decimal d) => d.ToString(CultureInfo.InvariantCulture);
+    internal static string Invariant(decimal d) => d.ToString(CultureInfo.InvariantCulture);
 }
