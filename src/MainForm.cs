@@ -355,10 +355,10 @@ public sealed class MainForm : Form
         // production totals.
         var totals = store.ProductionTotals(settings.Station, preview, reportingPeriod);
         cartonsCard!.Caption = preview ? "PREVIEW CARTONS" : "COMPLETED " + reportingPeriod.ToUpperInvariant();
-        cartonsCard.Value = totals.Item1.ToString("N0");
+        cartonsCard.Value = totals.CartonCount.ToString("N0");
         cartonsCard.Detail = reportingPeriod + " · this station";
         piecesCard!.Caption = preview ? "PREVIEW PIECES" : "PACKED " + reportingPeriod.ToUpperInvariant();
-        piecesCard.Value = totals.Item2.ToString("N0");
+        piecesCard.Value = totals.PieceCount.ToString("N0");
         piecesCard.Detail = preview ? "Preview runs only" : "Pieces in completed cartons";
         scanSummary!.Text = model == null ? "Select a model or scan to detect it"
             : "Duplicates: " + (model.AllowDuplicateInPackage ? "allowed" : "blocked") + " in carton · History: "
@@ -798,10 +798,9 @@ public sealed class MainForm : Form
             || scanRing.Count != 8)
             throw new Exception("Dashboard completion totals are incorrect.");
         // A reprint must not change the completed-carton totals.
-        var reprintTask8 = PrintCurrent("Reprint");
-        while (!reprintTask8.IsCompleted) { Application.DoEvents(); Thread.Sleep(1); }
-        reprintTask8.GetAwaiter().GetResult();
-        {
+        var eightUnitReprint = PrintCurrent("Reprint");
+        while (!eightUnitReprint.IsCompleted) { Application.DoEvents(); Thread.Sleep(1); }
+        eightUnitReprint.GetAwaiter().GetResult();
         var afterReprint = store.ProductionToday(store.Settings.Station, true);
         if (afterReprint.CartonCount != afterCompletion.CartonCount || afterReprint.PieceCount != afterCompletion.PieceCount)
             throw new Exception("Reprint inflated dashboard totals.");
@@ -812,7 +811,6 @@ public sealed class MainForm : Form
         if (package.Items.Count != 0) throw new Exception("Previously packed unit was accepted.");
         for (int i = 9; i <= 16; i++) Scan(Unit(i));
         if (package.Serial != "82" || package.Status != "Preview completed") throw new Exception("Next carton did not advance to 82.");
-        }
     }
 
     private (ComboBox Choice, FlowLayoutPanel Settings) ModelMasterShell(Action<string> load, Action fresh)
@@ -1118,8 +1116,8 @@ public sealed class MainForm : Form
         p.Controls.Add(Ui.Label("Previous-stage interlocking", 17));
         var interlock = Ui.Check("Enable previous-stage check", product.InterlockEnabled);
         p.Controls.Add(interlock);
-        var imode = Ui.Combo(new[] { "File exists", "File contains text", "Specific line", "CSV lookup" }, product.InterlockMode);
-        Ui.Field(p, "Check mode", imode);
+        var interlockMode = Ui.Combo(new[] { "File exists", "File contains text", "Specific line", "CSV lookup" }, product.InterlockMode);
+        Ui.Field(p, "Check mode", interlockMode);
         var folder = Ui.Text(product.Folder); Ui.Field(p, "Search folder", folder);
         p.Controls.Add(Ui.Button("Browse folder", () =>
         {
@@ -1130,8 +1128,8 @@ public sealed class MainForm : Form
         var pass = Ui.Text(product.PassText); Ui.Field(p, "PASS text / accepted CSV values", pass);
         var line = Ui.Number(product.LineNumber, 1, 100000); Ui.Field(p, "Line number", line);
         var age = Ui.Number(product.MaximumAgeDays, 0, 36500); Ui.Field(p, "Maximum file age in days (0 = disabled)", age);
-        var bc = Ui.Text(product.CsvBarcodeColumn); Ui.Field(p, "CSV barcode column", bc);
-        var rc = Ui.Text(product.CsvResultColumn); Ui.Field(p, "CSV result header", rc);
+        var barcodeColumn = Ui.Text(product.CsvBarcodeColumn); Ui.Field(p, "CSV barcode column", barcodeColumn);
+        var resultColumn = Ui.Text(product.CsvResultColumn); Ui.Field(p, "CSV result header", resultColumn);
         p.Controls.Add(Ui.Label("Package label & serial", 17));
         var template = Ui.Combo(store.All<LabelTemplate>("template").Select(x => x.Name), product.Template);
         Ui.Field(p, "Print template", template);
@@ -1176,9 +1174,9 @@ public sealed class MainForm : Form
             Name = name.Text.Trim(), Active = active.Checked, Quantity = (int)count.Value,
             Sample = sample.Text.Trim(), Contains = common.Text.Trim(), Validation = validation.Text,
             AllowDuplicateInPackage = duplicates.Checked, BlockPreviouslyPacked = previous.Checked,
-            InterlockEnabled = interlock.Checked, InterlockMode = imode.Text, Folder = folder.Text.Trim(),
+            InterlockEnabled = interlock.Checked, InterlockMode = interlockMode.Text, Folder = folder.Text.Trim(),
             FilePattern = pattern.Text.Trim(), PassText = pass.Text, LineNumber = (int)line.Value,
-            MaximumAgeDays = (int)age.Value, CsvBarcodeColumn = bc.Text.Trim(), CsvResultColumn = rc.Text.Trim(),
+            MaximumAgeDays = (int)age.Value, CsvBarcodeColumn = barcodeColumn.Text.Trim(), CsvResultColumn = resultColumn.Text.Trim(),
             Template = template.Text, SerialRule = serial.Text
         };
     }
