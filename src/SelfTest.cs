@@ -19,7 +19,7 @@ public static class SelfTest
             Validation.Local(model,"RBA987");Check(true,"Common series accepted");
             var broke=false;try{Validation.Local(model,"RBB001");}catch{broke=true;}Check(broke,"Mixed model rejected");
             broke=false;try{Validation.Local(model,"RBA1");}catch{broke=true;}Check(broke,"Incorrect length rejected");
-            VerifyReviewFixes(store,Check);
+            VerifyValidationCancellationAndSpooler(store,Check);
             var rule=new SerialRule{Name="test"};var tpl=new LabelTemplate{Name="test"};var opt=new AppSettings();var day=new DateTime(2026,9,23);
             var package=Make();store.FinalizePackage(package,rule,tpl,opt,day);
             Check(package.Serial=="RB20260923000001","Daily first serial");
@@ -110,7 +110,7 @@ public static class SelfTest
         graphics.Clear(Color.White);graphics.ScaleTransform(8,8);LabelDesign.Draw(graphics,template,package,false);
         image.Save(Path.Combine(AppContext.BaseDirectory,"carton-523292-preview.png"));
     }
-    static void VerifyReviewFixes(Store store,Action<bool,string>check)
+    static void VerifyValidationCancellationAndSpooler(Store store,Action<bool,string>check)
     {
         static bool Rejects(Action action){try{action();return false;}catch{return true;}}
         var model=new ProductModel{Name="Validation test",Contains="RBA",Sample="RBA001"};
@@ -192,8 +192,8 @@ public static class SelfTest
         var checks=Path.Combine(AppContext.BaseDirectory,"screen-checks");Directory.CreateDirectory(checks);
         // Capture the property grid while Reprint label is true before Undo
         // returns the object to its default state.
-        var grid=Enumerable.OfType<TreeView>(AllControls(designer)).Single();
-        grid.SelectedNode=grid.Nodes[0].Nodes[0];Application.DoEvents();
+        var tree=AllControls(designer).OfType<TreeView>().Single();
+        tree.SelectedNode=tree.Nodes[0].Nodes[0];Application.DoEvents();
         using(var bitmap=new Bitmap(form.Width,form.Height)){form.DrawToBitmap(bitmap,new Rectangle(Point.Empty,form.Size));bitmap.Save(Path.Combine(checks,"Designer-reprint-mode.png"));}
         designer.Undo();check(!designer.Template.Items[0].OnlyOnReprint,"Reprint-only property participates in undo history");
         designer.SetPreviewReprint(false);

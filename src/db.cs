@@ -33,8 +33,7 @@ public static class FeatureTests
  /// </summary>
  public static void Run(Action<bool,string> check)
  {
-  string temporaryRoot=Path.GetTempPath();
-  var store=new Store(Path.Combine(temporaryRoot,"PrintingPro-reset-tests-"+Guid.NewGuid().ToString("N")));
+  var store=new Store(Path.Combine(Path.GetTempPath(),"PrintingPro-reset-tests-"+Guid.NewGuid().ToString("N")));
   var rule=Carton523292.Rule();store.SaveSerialRule(rule,"admin");
   var model=Carton523292.Model();store.Save("model",model.Name,model,"admin");
   var label=Carton523292.Label();
@@ -102,8 +101,7 @@ public static class FeatureTests
   store.QueueCounterReset(scoped.Name,"One",9,"Only model One","admin");
   check(store.PeekNextSerial(scoped,"One",null).EndsWith("000009-R001") && store.PeekNextSerial(scoped,"Two",null)==untouchedTwoBefore,"Model-scoped reset does not affect other models");
   // Report totals must not collapse daily, weekly and monthly production to one day.
-  string reportRoot=Path.GetTempPath();
-  var reportStore=new Store(Path.Combine(reportRoot,"PrintingPro-period-tests-"+Guid.NewGuid().ToString("N")));
+  var reportStore=new Store(Path.Combine(Path.GetTempPath(),"PrintingPro-period-tests-"+Guid.NewGuid().ToString("N")));
   // Dates are picked so that, from 30 Sep, today holds one carton, the week two (28 and 30 Sep),
   // the month three, and 31 Aug is in none.
   foreach(DateTime date in new[]{new DateTime(2026,9,30),new DateTime(2026,9,28),new DateTime(2026,9,1),new DateTime(2026,8,31)})
