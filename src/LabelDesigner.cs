@@ -155,7 +155,7 @@ public sealed class LabelDesigner : UserControl
 
         var add = new ToolStripDropDownButton("+ Add");
         foreach (var type in new[] { "Text", "Barcode", "QR", "Box", "Line" })
-        { var captured = type; add.DropDownItems.Add(type, null, (_, _) => Add(captured)); }
+        add.DropDownItems.Add(type, null, (_, _) => Add(type));
         tools.Items.Add(add);
         ToolStripButton Button(string text, Action action)
         { var b = new ToolStripButton(text); b.Click += (_, _) => Ui.Guard(action); tools.Items.Add(b); return b; }
@@ -312,8 +312,8 @@ public sealed class LabelDesigner : UserControl
         g.FillRectangle(Brushes.White, 32, 32, width, height);
         using var ruler = new Pen(Ui.Muted);
         using var rulerText = new SolidBrush(Ui.Muted); using var rulerFont = new Font("Segoe UI", 8F);
-        for (var x = 0; x <= Template.Width; x += 10) { g.DrawLine(ruler, 32 + (float)x * scale, 27, 32 + (float)x * scale, 32); g.DrawString(x.ToString(), rulerFont, rulerText, 32 + (float)x * scale, 8); }
-        for (var y = 0; y <= Template.Height; y += 10) { g.DrawLine(ruler, 27, 32 + (float)y * scale, 32, 32 + (float)y * scale); g.DrawString(y.ToString(), rulerFont, rulerText, 0, 32 + (float)y * scale); }
+        for (var x = 0; x <= Template.Width; x += 10) { g.DrawLine(ruler, 32 + x * scale, 27, 32 + x * scale, 32); g.DrawString(x.ToString(), rulerFont, rulerText, 32 + x * scale, 8); }
+        for (var y = 0; y <= Template.Height; y += 10) { g.DrawLine(ruler, 27, 32 + y * scale, 32, 32 + y * scale); g.DrawString(y.ToString(), rulerFont, rulerText, 0, 32 + y * scale); }
         // After this transform, drawing units are millimetres, with the label's origin at canvas
         // pixel (32, 32). Pen widths are divided by scale so lines stay about 1 px wide on screen.
         var state = g.Save(); g.TranslateTransform(32, 32); g.ScaleTransform(scale, scale);

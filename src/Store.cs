@@ -84,8 +84,8 @@ CREATE TABLE IF NOT EXISTS audit(id INTEGER PRIMARY KEY,time TEXT NOT NULL,user 
         ConsumeReset(db,rule,p.Model.Name,p.Id);
         // The carton is finished on a copy and the caller's object is updated only after commit,
         // so a failure leaves it unchanged.
-        var wasComplete=JsonSerializer.Deserialize<Package>(JsonSerializer.Serialize(p))!;wasComplete.Serial=serial;wasComplete.Completed=when;wasComplete.Status="Ready to print";wasComplete.LabelSnapshot=label;wasComplete.Command=Printer.Build(wasComplete,settings,false);wasComplete.ReprintCommand=Printer.Build(wasComplete,settings,true);WritePackage(db,wasComplete);
-        tx.Commit();p.Serial=wasComplete.Serial;p.Completed=wasComplete.Completed;p.Status=wasComplete.Status;p.LabelSnapshot=wasComplete.LabelSnapshot;p.Command=wasComplete.Command;p.ReprintCommand=wasComplete.ReprintCommand;}
+        var finished=JsonSerializer.Deserialize<Package>(JsonSerializer.Serialize(p))!;finished.Serial=serial;finished.Completed=when;finished.Status="Ready to print";finished.LabelSnapshot=label;finished.Command=Printer.Build(finished,settings,false);finished.ReprintCommand=Printer.Build(finished,settings,true);WritePackage(db,finished);
+        tx.Commit();p.Serial=finished.Serial;p.Completed=finished.Completed;p.Status=finished.Status;p.LabelSnapshot=finished.LabelSnapshot;p.Command=finished.Command;p.ReprintCommand=finished.ReprintCommand;}
     public string PeekNextSerial(SerialRule rule,string model,DateTime?at=null,string? packageId=null){using var db=Open();return NextSerial(db,rule,model,at??DateTime.Now,packageId).Serial;}
     public static readonly JsonSerializerOptions JsonOptions=new(){WriteIndented=true};
     public static string CounterPeriod(SerialRule rule,DateTime date)
