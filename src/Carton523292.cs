@@ -34,7 +34,7 @@ public static class Carton523292
     };
     public static LabelTemplate Label()
     {
-        var q = new LabelItem
+        var qr = new LabelItem
         {
             Name = "Carton QR",
             Type = "QR",
@@ -47,7 +47,7 @@ public static class Carton523292
         // The QR is centred from its printed width, measured on a sample payload shaped like a
         // real one; the sample's line lengths should track Value, or the code will sit off-centre
         // on the 100 mm label.
-        q.X = (100 - (decimal)LabelDesign.PrintedSize(q, "81\r\n00275416262002\r\n523292\r\n24\r\n8\r\n14-09-26").Width) / 2;
+        qr.X = (100 - (decimal)LabelDesign.PrintedSize(qr, "81\r\n00275416262002\r\n523292\r\n24\r\n8\r\n14-09-26").Width) / 2;
         return new()
         {
             Name = "523292 Master carton 100x150",
@@ -56,18 +56,18 @@ public static class Carton523292
             Gap = 3,
             Items =
             [
-                q,
-                El("MASTER CARTON - {SERIAL}", 12, 48, 2),
-                El("CUSTOMER PART NO", 12, 65),
-                El("00275416262002", 12, 73, 2),
-                El("INDICATION PART NO", 12, 88),
-                El("{MODEL}", 12, 96, 2),
-                El("OPERATING VOLTAGE", 12, 110),
-                El("24", 12, 117, 2),
-                El("QUANTITY", 12, 130),
-                El("DATE", 60, 130),
-                El("{QUANTITY}", 12, 138, 2),
-                El("{DATE_DDMMYY}", 60, 138, 2)
+                qr,
+                TextItem("MASTER CARTON - {SERIAL}", 12, 48, 2),
+                TextItem("CUSTOMER PART NO", 12, 65),
+                TextItem("00275416262002", 12, 73, 2),
+                TextItem("INDICATION PART NO", 12, 88),
+                TextItem("{MODEL}", 12, 96, 2),
+                TextItem("OPERATING VOLTAGE", 12, 110),
+                TextItem("24", 12, 117, 2),
+                TextItem("QUANTITY", 12, 130),
+                TextItem("DATE", 60, 130),
+                TextItem("{QUANTITY}", 12, 138, 2),
+                TextItem("{DATE_DDMMYY}", 60, 138, 2)
             ]
         };
     }
@@ -75,7 +75,7 @@ public static class Carton523292
     /// Each field runs from x to 5 mm short of the right edge, e.g. x=12 gives width 83; height is
     /// 3 mm per size step.
     /// </summary>
-    internal static LabelItem El(string value, decimal x, decimal y, int size = 1) => new()
+    internal static LabelItem TextItem(string value, decimal x, decimal y, int size = 1) => new()
     {
         Value = value,
         X = x,

@@ -110,8 +110,8 @@ public sealed class LabelTemplate
  /// A new template starts with the standard package layout: model, Code 128 serial, serial and
  /// quantity/date.
  /// </summary>
- public List<LabelItem> Items{get;set;}=[Carton523292.El("{MODEL}",5,4,2),new LabelItem{Name="Serial barcode",Type="Barcode",Value="{SERIAL}",X=5,Y=13,Width=90,Height=15},
-  Carton523292.El("{SERIAL}",5,32,2),Carton523292.El("QTY {QUANTITY}  {DATE}",5,42,2)];
+ public List<LabelItem> Items{get;set;}=[Carton523292.TextItem("{MODEL}",5,4,2),new LabelItem{Name="Serial barcode",Type="Barcode",Value="{SERIAL}",X=5,Y=13,Width=90,Height=15},
+  Carton523292.TextItem("{SERIAL}",5,32,2),Carton523292.TextItem("QTY {QUANTITY}  {DATE}",5,42,2)];
 }
 public sealed class AppSettings
 {
