@@ -677,7 +677,7 @@ public sealed class MainForm : Form
         Navigate("Serial rules", () => SerialEditor(store.Get<SerialRule>("serial", "Daily package")));
         foreach (var tabName in new[] { "Automatic reset", "Manual reset" })
         {
-            AllControls(content).OfType<Button>().Single(b => b.Text == tabName).PerformClick();
+            Descendants(content).OfType<Button>().Single(b => b.Text == tabName).PerformClick();
             Application.DoEvents();
             using var counterImage = new Bitmap(Width, Height);
             DrawToBitmap(counterImage, new Rectangle(Point.Empty, Size));
@@ -1637,15 +1637,6 @@ public sealed class MainForm : Form
         {
             yield return child;
             foreach (var descendant in Descendants(child))
-                yield return descendant;
-        }
-    }
-    internal static IEnumerable<Control> AllControls(Control control)
-    {
-        foreach (Control child in control.Controls)
-        {
-            yield return child;
-            foreach (var descendant in AllControls(child))
                 yield return descendant;
         }
     }

@@ -192,7 +192,7 @@ public static class SelfTest
         var checks=Path.Combine(AppContext.BaseDirectory,"screen-checks");Directory.CreateDirectory(checks);
         // Capture the property grid while Reprint label is true before Undo
         // returns the object to its default state.
-        var tree=AllControls(designer).OfType<TreeView>().Single();
+        var tree=MainForm.Descendants(designer).OfType<TreeView>().Single();
         tree.SelectedNode=tree.Nodes[0].Nodes[0];Application.DoEvents();
         using(var bitmap=new Bitmap(form.Width,form.Height)){form.DrawToBitmap(bitmap,new Rectangle(Point.Empty,form.Size));bitmap.Save(Path.Combine(checks,"Designer-reprint-mode.png"));}
         designer.Undo();check(!designer.Template.Items[0].OnlyOnReprint,"Reprint-only property participates in undo history");
@@ -214,14 +214,6 @@ public static class SelfTest
         sample.LabelSnapshot=warningTemplate;
         check(LabelDesign.Warnings(warningTemplate,sample).Count>0,"Oversized printed text produces layout warnings");
         form.Close();
-    }
-    static IEnumerable<Control>AllControls(Control control)
-    {
-        foreach(Control child in control.Controls)
-        {
-            yield return child;
-            foreach(var nested in AllControls(child))yield return nested;
-        }
     }
 }
 public static class Activation
