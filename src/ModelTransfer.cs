@@ -34,7 +34,6 @@ public static class ModelTransferTests
     /// </summary>
     public static void Run(Action<bool, string> check)
     {
-        static bool Throws(Action action) { try { action(); return false; } catch { return true; } }
         string Temporary(string name) => Path.Combine(Path.GetTempPath(), "PrintingPro-transfer-" + name + "-" + Guid.NewGuid().ToString("N"));
         var source = new Store(Temporary("source"));
         var rule = Carton523292.Rule(); var model = Carton523292.Model(); var label = Carton523292.Label();
@@ -54,8 +53,8 @@ public static class ModelTransferTests
             check(target.Packages("TRANSFER1").Single().Serial == "81" && Store.Scalar(db, "SELECT COUNT(*) FROM events WHERE package_id=$p", ("$p", packed.Id)) == "1"
                 && Store.Scalar(db, "SELECT COUNT(*) FROM serial_reservations WHERE serial='81'") == "1", "Imported history, events and issued serials arrive");
         target.SaveUser("operator", "Operator", "Operator", "test", true, "admin");
-        check(Throws(() => target.ImportModel(bundle, "Operator copy", false, false, true, "operator")), "Operator cannot import a model");
+        check(FeatureTests.Throws(() => target.ImportModel(bundle, "Operator copy", false, false, true, "operator")), "Operator cannot import a model");
         var clash = LabelDesign.Copy(bundle); clash.History[0].Operator = "someone else";
-        check(Throws(() => target.ImportModel(clash, "Clash copy", false, false, true, "admin")) && target.Get<ProductModel>("model", "Clash copy") == null, "Import conflicting with existing history is refused");
+        check(FeatureTests.Throws(() => target.ImportModel(clash, "Clash copy", false, false, true, "admin")) && target.Get<ProductModel>("model", "Clash copy") == null, "Import conflicting with existing history is refused");
     }
 }

@@ -145,5 +145,5 @@ public static class FeatureTests
  /// <summary>
  /// Any exception counts as a pass; the type of error is not checked.
  /// </summary>
- static bool Throws(Action action){try{action();return false;}catch{return true;}}
+ internal static bool Throws(Action action){try{action();return false;}catch{return true;}}
 }
